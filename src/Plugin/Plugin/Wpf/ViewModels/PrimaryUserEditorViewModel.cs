@@ -1,0 +1,227 @@
+using System;
+using System.Reactive.Disposables;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using Clients.SailPlay;
+using Clients.SailPlay.Enums;
+using Clients.SailPlay.Interfaces;
+using Plugin.App.Interfaces;
+using Plugin.Enums;
+using Plugin.Sdk.Wpf.Extensions;
+using Plugin.Sdk.Wpf.Helpers;
+using Plugin.Sdk.Wpf.ViewModels;
+using Plugin.Sdk.Wpf.Validators;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.UI;
+using RestSharp;
+using Serilog;
+using Splat;
+
+namespace Plugin.App.Wpf.ViewModels
+{
+    public class PrimaryUserEditorViewModel : ReactiveObject, IRoutableViewModel, IEnableLogger
+    {
+        private readonly CompositeDisposable _disposables;
+        private readonly ILogger _logger;
+
+        private readonly IViewService _viewService;
+        private readonly IOperationService _operationService;
+        private readonly ISailPlayUserService _sailPlayUserService;
+        private readonly IOrderUserService _orderUserService;
+        private readonly ISenderClient _senderClient;
+
+        private readonly IOrder _order;
+        [Reactive] public string Phone { get; set; }
+        [Reactive] public string ReceivedPinCode { get; set; }
+        [Reactive] public string PinCode { get; set; }
+        [Reactive] public string Card { get; set; }
+        [Reactive] public PrimaryUserEditorMode EditorMode { get; set; }
+        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
+        public string UrlPathSegment => "GuestCheckinView";
+        public IScreen HostScreen { get; }
+        public IViewManager ViewManager { get; }
+
+        public ReactiveCommand<Unit, Unit> SendSmsCodeCommand { get; }
+        public ReactiveCommand<Unit, Unit> CreateGuestCommand { get; }
+        public ReactiveCommand<Unit, Unit> CreateNewCardCommand { get; }
+        public ReactiveCommand<Unit, IRoutableViewModel> BackCommand { get; }
+
+        public IObservable<bool> CanSendSmsCodeObservable { get; }
+        public IObservable<bool> CanCreateGuestObservable { get; }
+        public IObservable<bool> CanCreateNewCardObservable { get; }
+        public IObservable<bool> CanBackObservable { get; }
+
+        public IObservable<Unit> SendSmsCode()
+        {
+            return Observable.StartAsync(() => Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    RestResponse<Clients.SailPlay.ResponceContent.SmsCodeResponceContent> response = _senderClient.SendSmsCode(Phone);
+                    if (!response.IsSuccessful)
+                    {
+                        return;
+                    }
+                    var responceContent = response.Data;
+                    if (responceContent is null)
+                    {
+                        return;
+                    }
+                    if (responceContent.Status == ResponceStatus.Success)
+                    {
+                        Dispatcher.Invoke(() =>
+                        {
+                            ReceivedPinCode = responceContent.SmsCode;
+                        });
+                    }
+                }
+                catch (Exception exception)
+                {
+                    _logger.Error(exception, exception.Message);
+                }
+            }), RxApp.MainThreadScheduler);
+        }
+        public IObservable<Unit> CreateGuest()
+        {
+            return Observable.StartAsync(() => Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    ViewManager.ChangeProgressBarMessage("Создание гостя в системе SailPlay.");
+                    Clients.SailPlay.Models.UserData guest = _sailPlayUserService.CreateGuest(Phone, Card);
+                    if (guest is null)
+                    {
+                        ViewManager.ChangeProgressBarMessage("Пользователь не был создан.");
+                        return;
+                    }
+                    ViewManager.ChangeProgressBarMessage("Пользователь был создан.");
+                    _orderUserService.AddUser(_order, guest, _operationService);
+                    Dispatcher.Invoke(() =>
+                    {
+                        _viewService.NavigateToSecondaryUserEditor(HostScreen, ViewManager, _operationService, _order);
+                    });
+                }
+                catch (Exception exception)
+                {
+                    _logger.Error(exception, exception.Message);
+                }
+                finally
+                {
+                    ViewManager.ChangeProgressBarMessage("Подождите пожалуйста.");
+                }
+            }), RxApp.MainThreadScheduler);
+        }
+        public IObservable<Unit> CreateNewCard()
+        {
+            return Observable.StartAsync(() => Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    ViewManager.ChangeProgressBarMessage("Регистрация новой карты гостя.");
+                    Clients.SailPlay.Models.UserData guest = _sailPlayUserService.CreateNewCard(Phone, Card);
+                    if (guest is null)
+                    {
+                        ViewManager.ChangeProgressBarMessage("Новая карта не была зарегестрирована.");
+                        return;
+                    }
+                    ViewManager.ChangeProgressBarMessage("Новая карта была зарегестрирована.");
+                    _orderUserService.AddUser(_order, guest, _operationService);
+                    Dispatcher.Invoke(() =>
+                    {
+                        _viewService.NavigateToSecondaryUserEditor(HostScreen, ViewManager, _operationService, _order);
+                    });
+                }
+                catch (Exception exception)
+                {
+                    _logger.Error(exception, exception.Message);
+                }
+                finally
+                {
+                    ViewManager.ChangeProgressBarMessage("Подождите пожалуйста.");
+                }
+            }), RxApp.MainThreadScheduler);
+        }
+
+        internal bool CanCreateGuest(string phone, string card, string pinCode, string receivedPinCode)
+        {
+            var phoneValidator = new PhoneValidator();
+            var phoneResult = phoneValidator.Validate(phone);
+            if (!phoneResult.IsValid)
+            {
+                return false;
+            }
+            bool isValidCardNumber;
+            if (string.IsNullOrEmpty(card))
+            {
+                isValidCardNumber = true;
+            }
+            else
+            {
+                var cardValidator = new CardNumberValidator();
+                var cardResult = cardValidator.Validate(card);
+                isValidCardNumber = cardResult.IsValid;
+            }
+            if (!isValidCardNumber)
+            {
+                return false;
+            }
+            return CanContinue(pinCode, receivedPinCode);
+        }
+        internal bool CanCreateNewCard(string phone, string card, string pinCode, string receivedPinCode)
+        {
+            var phoneValidator = new PhoneValidator();
+            var phoneResult = phoneValidator.Validate(phone);
+            if (!phoneResult.IsValid)
+            {
+                return false;
+            }
+
+            var cardValidator = new CardNumberValidator();
+            var cardResult = cardValidator.Validate(card);
+            if (!cardResult.IsValid)
+            {
+                return false;
+            }
+            return CanContinue(pinCode, receivedPinCode);
+        }
+        internal bool CanSendSmsCode(string phone)
+        {
+            var phoneValidator = new PhoneValidator();
+            var phoneResult = phoneValidator.Validate(phone);
+            return phoneResult.IsValid;
+        }
+        internal bool CanContinue(string pinCode, string receivedPinCode)
+        {
+            if (string.IsNullOrWhiteSpace(pinCode))
+            {
+                return false;
+            }
+            return pinCode == receivedPinCode;
+        }
+
+        private void OnPhoneChange(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                Dispatcher.Invoke(() =>
+                {
+                    PinCode = string.Empty;
+                    ReceivedPinCode = string.Empty;
+                    Phone = PhoneHelper.GetPhoneCode(_operationService);
+                });
+                return;
+            }
+            Dispatcher.Invoke(() =>
+            {
+                PinCode = string.Empty;
+                ReceivedPinCode = string.Empty;
+            });
+        }
+    }
+}
