@@ -1,14 +1,31 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using Clients.SailPlay;
 using Clients.SailPlay.Models;
+using Plugin.App.Services;
+using Plugin.App.Services.SailPlay;
+using Resto.Front.Api;
 
 namespace Plugin.Tests
 {
-    /// <summary>The SailPlay stand-in, started once on a free loopback port, and the settings that reach it.</summary>
+    /// <summary>The SailPlay stand-in, started once on a free loopback port, the stand-in host and the plugin's services.</summary>
     public static class Stands
     {
         public static readonly string Server = Start();
+        public static readonly FrontHost Host = new FrontHost("7", new Employee("1111", true), new Employee("2222", false));
+        public static readonly OrderService Orders = new OrderService();
+        public static readonly SailPlayUserService Users = new SailPlayUserService(new SailPlayClient(() => Config()));
+        public static readonly LoyaltySailPlayService Loyalty = new LoyaltySailPlayService(new SailPlayClient(() => Config()));
+        static int _guests;
+
+        /// <summary>A phone and a card that no guest has yet.</summary>
+        public static (string Phone, string Card) NewGuest()
+        {
+            var number = Interlocked.Increment(ref _guests);
+            return ($"+7999{number:D7}", $"5000{number:D6}");
+        }
 
         public static SailPlayConfig Config(string key = "7f3c2a9e") => new SailPlayConfig
         {

@@ -6,7 +6,6 @@ using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Wpf.Helpers;
 using Plugin.Sdk.Wpf.Validators;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Clients.SailPlay;
 using Clients.SailPlay.Base;
 using Clients.SailPlay.Models;
-using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Wpf.Helpers;
 using Plugin.Sdk.Wpf.Validators;
@@ -47,6 +46,43 @@ namespace Plugin.App.Wpf.ViewModels
         private readonly IOrder _order;
         private readonly Action<Exception> _onError;
         private CompositeDisposable _disposables;
+
+        public GuestCheckinViewModel(
+            ILogger logger,
+            IDialogNotifyService notifyService,
+            IDialogService dialogService,
+            IViewService viewService,
+            ISailPlayUserService sailPlayUserService,
+            IOrderUserService orderUserService,
+            IOperationService operationService,
+            IViewManager viewManager,
+            IOrder order,
+            IScreen screen)
+        {
+            _logger = logger;
+            _notifyService = notifyService;
+            _dialogService = dialogService;
+            _viewService = viewService;
+            _sailPlayUserService = sailPlayUserService;
+            _orderUserService = orderUserService;
+            _operationService = operationService;
+            _order = order;
+            ViewManager = viewManager;
+            HostScreen = screen;
+
+            CanBackObservable = this
+                .WhenAnyValue(x => x.HostScreen.Router.NavigationStack.Count)
+                .Select(count => count > 0);
+
+            CanContinueObservable = this.WhenAnyValue(
+                x => x.Phone,
+                x => x.Card,
+                CanContinue);
+
+            LoadCommand = ReactiveCommand.CreateFromObservable(Load);
+            ContinueCommand = ReactiveCommand.CreateFromObservable(Continue, CanContinueObservable);
+            BackCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.NavigateBack.Execute(), CanBackObservable);
+        }
 
         [Reactive]
         public string Phone { get; set; }
@@ -141,7 +177,7 @@ namespace Plugin.App.Wpf.ViewModels
                         _operationService.AddErrorMessage("Для продолжени необходимо ввести номер телефона или карты.");
                     }
 
-                    if (user == null || user.Status != BaseSailPlayResponceContent.EnumStatus.OK)
+                    if (user == null || user.Status != Clients.SailPlay.Enums.ResponceStatus.Success)
                     {
                         _operationService.AddErrorMessage("Неудалось получить информацию о госте.");
                     }

@@ -37,6 +37,47 @@ namespace Plugin.App.Wpf.ViewModels
         private readonly ISenderClient _senderClient;
 
         private readonly IOrder _order;
+
+        public PrimaryUserEditorViewModel(ILogger logger, IViewService viewService, ISailPlayUserService sailPlayUserService, IOrderUserService orderUserService, ISenderClient senderClient, IOperationService operationService, IViewManager viewManager, IOrder order, IScreen screen, PrimaryUserEditorMode editorMode)
+        {
+            HostScreen = screen;
+
+            ViewManager = viewManager;
+
+            _logger = logger;
+
+            _viewService = viewService;
+            _operationService = operationService;
+            _sailPlayUserService = sailPlayUserService;
+            _orderUserService = orderUserService;
+            _senderClient = senderClient;
+
+            _order = order;
+
+            EditorMode = editorMode;
+
+            CanBackObservable = this
+                .WhenAnyValue(x => x.HostScreen.Router.NavigationStack.Count)
+                .Select(count => count > 0);
+            CanSendSmsCodeObservable = this.WhenAnyValue(x => x.Phone, CanSendSmsCode);
+            CanCreateGuestObservable = this.WhenAnyValue(x => x.Phone, x => x.Card, x => x.PinCode, x => x.ReceivedPinCode, CanCreateGuest);
+            CanCreateNewCardObservable = this.WhenAnyValue(x => x.Phone, x => x.Card, x => x.PinCode, x => x.ReceivedPinCode, CanCreateNewCard);
+
+            SendSmsCodeCommand = ReactiveCommand.CreateFromObservable(SendSmsCode, CanSendSmsCodeObservable);
+            CreateGuestCommand = ReactiveCommand.CreateFromObservable(CreateGuest, CanCreateGuestObservable);
+            CreateNewCardCommand = ReactiveCommand.CreateFromObservable(CreateNewCard, CanCreateNewCardObservable);
+            BackCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.NavigateBack.Execute(), CanBackObservable);
+
+            _disposables = new CompositeDisposable
+            {
+                SendSmsCodeCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                CreateGuestCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                CreateNewCardCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                BackCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                this.WhenAnyValue(vm => vm.Phone).Subscribe(OnPhoneChange)
+            };
+        }
+
         [Reactive] public string Phone { get; set; }
         [Reactive] public string ReceivedPinCode { get; set; }
         [Reactive] public string PinCode { get; set; }
