@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Clients.SailPlay;
+using Plugin.App;
 using Clients.SailPlay.Enums;
 using Plugin.App.Models.Configs;
 using Plugin.App.Services.SailPlay;
@@ -14,12 +15,26 @@ using static Plugin.Tests.Stands;
 
 namespace Plugin.Tests
 {
+    public class StartTests
+    {
+        [Fact]
+        public void ThePluginRegistersItsEntriesAndReleasesThemOnDispose()
+        {
+            var host = new FrontHost(NewFolder(), "7");
+            using (Load(host))
+            {
+                Assert.Equal(new[] { "SailPlay: гость", "SailPlay: новый гость", "SailPlay: новая карта", "SailPlay: промокод", "SailPlay: настройки" }, host.Buttons);
+            }
+            Assert.Empty(host.Buttons);
+        }
+    }
+
     public class SettingsTests
     {
         [Fact]
         public void SettingsAreDefaultsUntilSavedThenLoadBack()
         {
-            var service = new BaseConfigurationService<SailPlayPluginConfig>(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            var service = new BaseConfigurationService<SailPlayPluginConfig>(NewFolder());
             Assert.Null(service.Load().FirstSailPlayAccount.Server);
 
             service.Save(new SailPlayPluginConfig { FirstSailPlayAccount = Config(), AutoShowLoyalty = true });

@@ -1,24 +1,35 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Clients.SailPlay;
 using Clients.SailPlay.Models;
+using Plugin.App;
+using Plugin.App.Models.Configs;
 using Plugin.App.Services;
 using Plugin.App.Services.SailPlay;
 using Resto.Front.Api;
 
 namespace Plugin.Tests
 {
-    /// <summary>The SailPlay stand-in, started once on a free loopback port, the stand-in host and the plugin's services.</summary>
+    /// <summary>The SailPlay stand-in, started once on a free loopback port, and the plugin loaded by the stand-in host
+    /// with settings that reach it.</summary>
     public static class Stands
     {
         public static readonly string Server = Start();
-        public static readonly FrontHost Host = new FrontHost("7", new Employee("1111", true), new Employee("2222", false));
-        public static readonly OrderService Orders = new OrderService();
-        public static readonly SailPlayUserService Users = new SailPlayUserService(new SailPlayClient(() => Config()));
-        public static readonly LoyaltySailPlayService Loyalty = new LoyaltySailPlayService(new SailPlayClient(() => Config()));
+        public static readonly FrontHost Host = new FrontHost(NewFolder(), "7", new Employee("1111", true), new Employee("2222", false));
+        public static readonly SailPlayPlugin Plugin = Load(Host);
         static int _guests;
+
+        static Stands() => Plugin.ConfigurationService.Save(new SailPlayPluginConfig { FirstSailPlayAccount = Config() });
+
+        public static OrderService Orders => Plugin.Orders;
+        public static SailPlayUserService Users => Plugin.Users;
+        public static LoyaltySailPlayService Loyalty => Plugin.Loyalty;
+
+        public static string NewFolder() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        public static SailPlayPlugin Load(FrontHost host) => (SailPlayPlugin)host.Load(typeof(SailPlayPlugin).Assembly.Location);
 
         /// <summary>A phone and a card that no guest has yet.</summary>
         public static (string Phone, string Card) NewGuest()
