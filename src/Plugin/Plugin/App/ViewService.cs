@@ -2,6 +2,8 @@ using System;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
 using Clients.SailPlay;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
@@ -30,6 +32,7 @@ namespace Plugin.App.Services
         private readonly OrderService _orders;
         private readonly ISailPlayUserService _users;
         private readonly ILoyaltySailPlayService _loyalty;
+        private readonly Lazy<SynchronizationContext> _windowThread;
 
         public ViewService(ILogger logger, IDialogService dialogService, IDialogNotifyService notifyService, BaseConfigurationService<SailPlayPluginConfig> configurationService,
             SailPlayClient client, OrderService orders, ISailPlayUserService users, ILoyaltySailPlayService loyalty)
@@ -42,6 +45,7 @@ namespace Plugin.App.Services
             _orders = orders;
             _users = users;
             _loyalty = loyalty;
+            _windowThread = new Lazy<SynchronizationContext>(StartWindowThread);
         }
 
         public void ShowGuestCheckin(IOperationService operationService, IViewManager viewManager, IOrder order) =>
@@ -68,22 +72,41 @@ namespace Plugin.App.Services
             load(viewModel)?.Execute().Subscribe();
         }
 
-        /// <summary>Opens a router window on its own STA thread, its dispatcher the main thread scheduler.</summary>
-        private void Show(Action<AppRouterScreen> navigate)
+        /// <summary>Opens a router window on the plugin's one STA thread, whose dispatcher is the main thread scheduler of every window.</summary>
+        private void Show(Action<AppRouterScreen> navigate) => _windowThread.Value?.Post(state => Open(navigate), null);
+
+        private SynchronizationContext StartWindowThread()
         {
+            var context = new TaskCompletionSource<SynchronizationContext>();
             var thread = new Thread(() =>
             {
                 try
                 {
-                    Open(navigate);
+                    RunDispatcher(context);
                 }
                 catch (Exception ex)
                 {
                     _logger.Error(ex, ex.Message);
+                    context.TrySetResult(null);
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
             thread.Start();
+            return context.Task.Result;
+        }
+
+        private void RunDispatcher(TaskCompletionSource<SynchronizationContext> context)
+        {
+            var dispatcher = Dispatcher.CurrentDispatcher;
+            dispatcher.UnhandledException += (sender, args) =>
+            {
+                _logger.Error(args.Exception, args.Exception.Message);
+                args.Handled = true;
+            };
+            RxApp.MainThreadScheduler = new DispatcherScheduler(dispatcher);
+            context.SetResult(new DispatcherSynchronizationContext(dispatcher));
+            Dispatcher.Run();
         }
 
         private static void Open(Action<AppRouterScreen> navigate)
@@ -91,9 +114,8 @@ namespace Plugin.App.Services
             var screen = new AppRouterScreen();
             var window = new AppRouterView(screen);
             window.Resources.MergedDictionaries.Add(new Wpf.Views.Views());
-            RxApp.MainThreadScheduler = new DispatcherScheduler(window.Dispatcher);
             navigate(screen);
-            window.ShowDialog();
+            window.Show();
         }
     }
 }
