@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Clients.SailPlay;
-using Clients.SailPlay.Base;
+using Clients.SailPlay.Enums;
 using Clients.SailPlay.Models;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Wpf.Helpers;
@@ -177,7 +177,7 @@ namespace Plugin.App.Wpf.ViewModels
                         _operationService.AddErrorMessage("Для продолжени необходимо ввести номер телефона или карты.");
                     }
 
-                    if (user == null || user.Status != Clients.SailPlay.Enums.ResponceStatus.Success)
+                    if (user == null || user.Status != ResponceStatus.Success)
                     {
                         _operationService.AddErrorMessage("Неудалось получить информацию о госте.");
                     }

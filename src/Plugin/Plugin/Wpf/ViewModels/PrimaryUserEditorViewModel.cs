@@ -8,6 +8,8 @@ using System.Windows.Threading;
 using Clients.SailPlay;
 using Clients.SailPlay.Enums;
 using Clients.SailPlay.Interfaces;
+using Clients.SailPlay.Models;
+using Clients.SailPlay.ResponceContent;
 using Plugin.App.Interfaces;
 using Plugin.Enums;
 using Plugin.Sdk.Wpf.Extensions;
@@ -104,7 +106,7 @@ namespace Plugin.App.Wpf.ViewModels
             {
                 try
                 {
-                    RestResponse<Clients.SailPlay.ResponceContent.SmsCodeResponceContent> response = _senderClient.SendSmsCode(Phone);
+                    RestResponse<SmsCodeResponceContent> response = _senderClient.SendSmsCode(Phone);
                     if (!response.IsSuccessful)
                     {
                         return;
@@ -135,7 +137,7 @@ namespace Plugin.App.Wpf.ViewModels
                 try
                 {
                     ViewManager.ChangeProgressBarMessage("Создание гостя в системе SailPlay.");
-                    Clients.SailPlay.Models.UserData guest = _sailPlayUserService.CreateGuest(Phone, Card);
+                    UserData guest = _sailPlayUserService.CreateGuest(Phone, Card);
                     if (guest is null)
                     {
                         ViewManager.ChangeProgressBarMessage("Пользователь не был создан.");
@@ -165,7 +167,7 @@ namespace Plugin.App.Wpf.ViewModels
                 try
                 {
                     ViewManager.ChangeProgressBarMessage("Регистрация новой карты гостя.");
-                    Clients.SailPlay.Models.UserData guest = _sailPlayUserService.CreateNewCard(Phone, Card);
+                    UserData guest = _sailPlayUserService.CreateNewCard(Phone, Card);
                     if (guest is null)
                     {
                         ViewManager.ChangeProgressBarMessage("Новая карта не была зарегестрирована.");

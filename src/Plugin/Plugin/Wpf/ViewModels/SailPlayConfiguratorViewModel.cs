@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using Clients.SailPlay.Models;
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Extensions;
@@ -98,14 +99,14 @@ namespace Plugin.App.Wpf.ViewModels
                     {
                         SailPlayPluginConfig configuration = new SailPlayPluginConfig()
                         {
-                            FirstSailPlayAccount = new Clients.SailPlay.Models.SailPlayConfig()
+                            FirstSailPlayAccount = new SailPlayConfig()
                             {
                                 Server = Server,
                                 PinCode = PinCode,
                                 StoreDepartmentId = StoreDepartmentId,
                                 StoreDepartmentKey = StoreDepartmentKey
                             },
-                            SecondSailPlayAccount = new Clients.SailPlay.Models.SailPlayConfig(),
+                            SecondSailPlayAccount = new SailPlayConfig(),
                             IsBonusesUse = IsBonusesUse,
                             PrintAdditionalInformation = PrintAdditionalInformation,
                             AutoShowLoyalty = AutoShowLoyalty,

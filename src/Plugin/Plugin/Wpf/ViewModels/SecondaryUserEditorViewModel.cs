@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using Clients.SailPlay.Enums;
+using Clients.SailPlay.Models;
 using Plugin.App.Interfaces;
 using Plugin.Sdk.Wpf.Extensions;
 using Plugin.Sdk.Wpf.Helpers;
@@ -67,7 +68,7 @@ namespace Plugin.App.Wpf.ViewModels
             _disposables = new CompositeDisposable
             {
                 SaveCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
-                NotSaveCommand.ThrownExceptions.Subscribe((System.Exception ex) => _logger.Error(ex, ex.Message)),
+                NotSaveCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
                 this.WhenAnyValue(vm => vm.BirthDate).Subscribe(OnBirthDateChange)
             };
         }
@@ -77,7 +78,7 @@ namespace Plugin.App.Wpf.ViewModels
             return Observable.StartAsync(() => Task.Factory.StartNew(() =>
             {
                 string phone = _orderUserService.GetUserPhone(_order);
-                Clients.SailPlay.Models.UserData user = _sailPlayUserService.UpdateUserDataByPhone(phone, BirthDate, LastName, FirstName, MiddleName, IsMale ? Gender.Male : Gender.Female);
+                UserData user = _sailPlayUserService.UpdateUserDataByPhone(phone, BirthDate, LastName, FirstName, MiddleName, IsMale ? Gender.Male : Gender.Female);
                 if (user == null) { return; }
                 if (user.Status == ResponceStatus.Success)
                 {
