@@ -193,23 +193,11 @@ namespace Plugin.App.Wpf.ViewModels
 
         internal bool CanCreateGuest(string phone, string card, string pinCode, string receivedPinCode)
         {
-            var phoneValidator = new PhoneValidator();
-            var phoneResult = phoneValidator.Validate(phone);
-            if (!phoneResult.IsValid)
+            if (!new PhoneValidator().Validate(phone).IsValid)
             {
                 return false;
             }
-            bool isValidCardNumber;
-            if (string.IsNullOrEmpty(card))
-            {
-                isValidCardNumber = true;
-            }
-            else
-            {
-                var cardValidator = new CardNumberValidator();
-                var cardResult = cardValidator.Validate(card);
-                isValidCardNumber = cardResult.IsValid;
-            }
+            bool isValidCardNumber = string.IsNullOrEmpty(card) || new CardNumberValidator().Validate(card).IsValid;
             if (!isValidCardNumber)
             {
                 return false;
@@ -218,16 +206,12 @@ namespace Plugin.App.Wpf.ViewModels
         }
         internal bool CanCreateNewCard(string phone, string card, string pinCode, string receivedPinCode)
         {
-            var phoneValidator = new PhoneValidator();
-            var phoneResult = phoneValidator.Validate(phone);
-            if (!phoneResult.IsValid)
+            if (!new PhoneValidator().Validate(phone).IsValid)
             {
                 return false;
             }
 
-            var cardValidator = new CardNumberValidator();
-            var cardResult = cardValidator.Validate(card);
-            if (!cardResult.IsValid)
+            if (!new CardNumberValidator().Validate(card).IsValid)
             {
                 return false;
             }
@@ -235,9 +219,7 @@ namespace Plugin.App.Wpf.ViewModels
         }
         internal bool CanSendSmsCode(string phone)
         {
-            var phoneValidator = new PhoneValidator();
-            var phoneResult = phoneValidator.Validate(phone);
-            return phoneResult.IsValid;
+            return new PhoneValidator().Validate(phone).IsValid;
         }
         internal bool CanContinue(string pinCode, string receivedPinCode)
         {

@@ -48,8 +48,7 @@ namespace Plugin.App.Wpf.ViewModels
         {
             get 
             {
-                var ownerWindow = (HostScreen as AppRouterScreen).View;
-                return ReactiveCommand.Create(ownerWindow.Close);
+                return ReactiveCommand.Create((HostScreen as AppRouterScreen).View.Close);
             }
         }
 
@@ -114,11 +113,7 @@ namespace Plugin.App.Wpf.ViewModels
                         };
                         _configurationService.Save(configuration);
                         
-                        Dispatcher.Invoke(() =>
-                        {
-                            var ownerWindow = (HostScreen as AppRouterScreen).View;
-                            ownerWindow.Close();
-                        });
+                        Dispatcher.Invoke(() => (HostScreen as AppRouterScreen).View.Close());
                     }
                     catch (Exception exception)
                     {
