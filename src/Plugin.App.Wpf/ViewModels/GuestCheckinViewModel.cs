@@ -223,12 +223,6 @@ namespace Plugin.App.Wpf.ViewModels
             {
                 Dispatcher.Invoke(() => Phone = PhoneHelper.GetPhoneCode(_operationService));
             }
-            else
-            {
-                Dispatcher.Invoke(() =>
-                {
-                });
-            }
         }
 
         private void OnBarcodeScanned(string value)
