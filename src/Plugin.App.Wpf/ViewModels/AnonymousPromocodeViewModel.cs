@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Wpf.Helpers;
@@ -97,7 +98,7 @@ namespace Plugin.App.Wpf.ViewModels
         [Reactive]
         public StatusPanelState PromocodeState { get; set; }
 
-        public System.Windows.Threading.Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
+        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
         public string UrlPathSegment => "ActionChoiceView";
         public IScreen HostScreen { get; }
         public IViewManager ViewManager { get; }

@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 
 using Clients.SailPlay;
 using Clients.SailPlay.Enums;
@@ -90,7 +91,7 @@ namespace Plugin.App.Wpf.ViewModels
         [Reactive]
         public string Card { get; set; }
 
-        public System.Windows.Threading.Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
+        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
         public string UrlPathSegment => "GuestCheckinView";
         public IScreen HostScreen { get; }
         public IViewManager ViewManager { get; }
